@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace MMM8x8
+{
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}
