@@ -1128,7 +1128,7 @@ namespace MMM8x8
 
         private void ListViewMatrixData_DragEnter(object sender, DragEventArgs e)
         {
-            if (!e.Data.GetDataPresent("draggedEwdCommand") || sender == e.Source)
+            if (!e.Data.GetDataPresent("myLedMatrixData") || sender == e.Source)
             {
                 e.Effects = DragDropEffects.None;
             }
