@@ -46,9 +46,10 @@ namespace MMM8x8
                 return;
             }
 
-            SerialPort port = new SerialPort(this.comport, 38400, Parity.None, 8, StopBits.One);
+            SerialPort port = null;
             try
             {
+                port = new SerialPort(this.comport, 38400, Parity.None, 8, StopBits.One);
                 port.Open();
                 ComPortDevice device = new ComPortDevice(port);
 
@@ -78,7 +79,10 @@ namespace MMM8x8
             }
             finally
             {
-                port.Close();
+                if (port != null)
+                {
+                    port.Close();
+                }
             }
         }
     }
