@@ -123,13 +123,18 @@ namespace MMM8x8
                     values.Add(received[pos]);
                 }
                 pos++;
+                if (values.Count < 2)
+                {
+                    continue;
+                }
 
-                if (values.Count >= 2 && bodyEnd < 0 && values.Count == 2 + (values[0] << 8 | values[1]))
+                int length = values[0] << 8 | values[1];
+                if (values.Count == 2 + length)
                 {
                     // The checksum covers the line bytes from the STX to the last body byte.
                     bodyEnd = pos;
                 }
-                else if (bodyEnd >= 0 && values.Count == 2 + (values[0] << 8 | values[1]) + 2)
+                else if (values.Count == 4 + length)
                 {
                     ushort crc = (ushort)(values[values.Count - 2] << 8 | values[values.Count - 1]);
                     if (crc != Crc16(received.GetRange(start, bodyEnd - start)) ||
