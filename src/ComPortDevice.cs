@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO.Ports;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace MMM8x8
@@ -35,7 +36,10 @@ namespace MMM8x8
         /// Returns the answer after the STX, unescaped and without the checksum: length (2 bytes),
         /// status, answer data. Returns an empty array when no whole answer came in time, when its
         /// checksum is wrong or when the module answered NAK. Errors of the port itself are thrown.
+        /// One exchange at a time: a call from another thread, such as the picture transfer's
+        /// worker, waits until the running one has its answer.
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public byte[] SendCommandToDevice(byte command, byte[] data, int tries, int interval)
         {
             this.port.DiscardInBuffer();

@@ -287,9 +287,9 @@ namespace MMM8x8
         #region Datei
 
         /// <summary>
-        /// Returns false only for Cancel, which tells the caller to abort. No discards the changes.
+        /// Returns false for Cancel, which tells the caller to abort. No discards the changes.
         /// Yes saves to DefaultSavePath if that names an existing file, and otherwise asks for a
-        /// name.
+        /// name; a save that is cancelled or fails also returns false.
         /// </summary>
         private bool UnsavedConfiguration()
         {
@@ -312,6 +312,7 @@ namespace MMM8x8
                     {
                         this.SaveMMM8x8Configuration();
                     }
+                    return !this.configchanged;
                 }
             }
             return true;
@@ -324,8 +325,11 @@ namespace MMM8x8
                 this.Title = "Mini Matrix Modul 8x8";
 
                 // Turns the last file path back into its folder, so the next Save asks for a name
-                // instead of overwriting the previous file.
-                this.DefaultSavePath = Path.GetDirectoryName(DefaultSavePath);
+                // instead of overwriting the previous file. A folder stays as it is.
+                if (File.Exists(this.DefaultSavePath))
+                {
+                    this.DefaultSavePath = Path.GetDirectoryName(DefaultSavePath);
+                }
 
                 this.CurrentConfiguration = new MMM8x8Configuration();
                 this.CurrentConfiguration.MatrixData.Add(new LedMatrixData());
@@ -351,13 +355,11 @@ namespace MMM8x8
 
                 if (ofd.ShowDialog() == true)
                 {
-                    this.DefaultSavePath = ofd.FileName;
-                    this.Title = "Mini Matrix Modul 8x8 - " + this.DefaultSavePath;
-
                     XmlSerializer deserializer = new XmlSerializer(typeof(MMM8x8Configuration));
-                    TextReader reader = new StreamReader(this.DefaultSavePath);
+                    TextReader reader = null;
                     try
                     {
+                        reader = new StreamReader(ofd.FileName);
                         this.CurrentConfiguration = (MMM8x8Configuration)deserializer.Deserialize(reader);
                         // An empty sequence gets one blank frame so that MatrixData[0] below
                         // always exists.
@@ -368,6 +370,9 @@ namespace MMM8x8
                         this.CurrentLedMatrixData = this.CurrentConfiguration.MatrixData[0];
 
                         this.configchanged = false;
+                        // Only a file that was read becomes the one that Save writes to.
+                        this.DefaultSavePath = ofd.FileName;
+                        this.Title = "Mini Matrix Modul 8x8 - " + this.DefaultSavePath;
                     }
                     catch (Exception ee)
                     {
@@ -377,7 +382,10 @@ namespace MMM8x8
                     finally
                     {
                         // Runs on both success and failure, so the file is not left open.
-                        reader.Close();
+                        if (reader != null)
+                        {
+                            reader.Close();
+                        }
                     }
                 }
             }
@@ -450,7 +458,10 @@ namespace MMM8x8
 
         private void MenuExit_Click(object sender, RoutedEventArgs e)
         {
-            this.Close();
+            if (this.UnsavedConfiguration())
+            {
+                this.Close();
+            }
         }
 
         #endregion
@@ -459,6 +470,14 @@ namespace MMM8x8
 
         private void MenuItemTransferMatrixData_Click(object sender, RoutedEventArgs e)
         {
+            // RunWorkerAsync requires the worker to be idle, so a second transfer waits for the
+            // first to end.
+            if (this.programmDataWriter.IsBusy)
+            {
+                MessageBox.Show("Die Bilder werden gerade übertragen.", "Übertragung läuft");
+                return;
+            }
+
             // Files loaded from XML are not held to the add, copy and clone limits, so the count
             // is checked again before sending.
             if (this.CurrentConfiguration.MatrixData.Count > MaxMatrixData)
@@ -478,8 +497,6 @@ namespace MMM8x8
             {
                 matrixdatalist.Add(ledmatrixdata.GetDisplayData());
             }
-            // RunWorkerAsync requires the worker to be idle. It throws InvalidOperationException
-            // while an earlier transfer is still running.
             this.programmDataWriter.RunWorkerAsync(matrixdatalist);
         }
 
@@ -521,6 +538,9 @@ namespace MMM8x8
             {
                 int curindex=0;
                 List<Byte[]> matrixdatalist = (List<Byte[]>)e.Argument;
+                // Taken once, because Disconnect nulls the field. The closed port then ends the
+                // transfer as a failure.
+                ComPortDevice device = this.devicecommunication;
                 foreach (Byte[] displaydata in matrixdatalist)
                 {
                     Byte command = (byte)'I';
@@ -531,7 +551,7 @@ namespace MMM8x8
                         command = (byte)'G';
                     }
                     curindex++;
-                    byte[] response = this.devicecommunication.SendCommandToDevice(command, displaydata, 10, 200);
+                    byte[] response = device.SendCommandToDevice(command, displaydata, 10, 200);
                     if (response.Length == 0)
                     {
                         // A non-null Result is the failure signal read by RunWorkerCompleted.
@@ -1072,8 +1092,12 @@ namespace MMM8x8
                 this.previewTimer.Stop();
             }
 
-            // deviceconnection is used without a null check, so this must only be reached while
-            // Connected.
+            // A preview tick or the transfer worker can disconnect while the message box of another
+            // failure is open. That failure's Disconnect then finds the connection gone.
+            if (this.deviceconnection == null)
+            {
+                return;
+            }
             this.deviceconnection.Close();
             this.deviceconnection = null;
             this.devicecommunication = null;
@@ -1103,17 +1127,17 @@ namespace MMM8x8
                     
                     if (response.Length == 0)
                     {
-                        MessageBox.Show("Das Vorschaubild konnte nicht gesendet werden");
+                        // Stopped before the message box, which pumps messages and would let
+                        // further ticks run.
                         this.previewTimer.Stop();
+                        MessageBox.Show("Das Vorschaubild konnte nicht gesendet werden");
                     }
                 }
                 catch (Exception ex)
                 {
-                    MessageBox.Show("Das Vorschaubild konnte nicht gesendet werden.\r\n" + ex.Message);
-                    // Disconnect has already stopped the timer, so the following Stop has no
-                    // further effect.
-                    this.Disconnect();
                     this.previewTimer.Stop();
+                    MessageBox.Show("Das Vorschaubild konnte nicht gesendet werden.\r\n" + ex.Message);
+                    this.Disconnect();
                 }
             }
             else
@@ -1170,9 +1194,10 @@ namespace MMM8x8
         private void ListViewMatrixData_PreviewMouseMove(object sender, MouseEventArgs e)
         {
             Point mousePos = e.GetPosition(null);
-            // Any movement at all, even a single pixel, counts as a drag. startPoint is recorded
+            // A movement beyond the system drag distance counts as a drag. startPoint is recorded
             // in PreviewMouseDown.
-            bool move = this.startPoint.X != mousePos.X || this.startPoint.Y != mousePos.Y;
+            bool move = Math.Abs(this.startPoint.X - mousePos.X) > SystemParameters.MinimumHorizontalDragDistance ||
+                        Math.Abs(this.startPoint.Y - mousePos.Y) > SystemParameters.MinimumVerticalDragDistance;
 
             if (e.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
             {

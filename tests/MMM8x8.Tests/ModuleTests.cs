@@ -71,6 +71,33 @@ namespace MMM8x8.Tests
         }
 
         [Fact]
+        public void CommandsDuringATransferGetTheirOwnAnswers()
+        {
+            LedMatrixData picture = new LedMatrixData();
+            ConcurrentQueue<int> pictureAnswers = new ConcurrentQueue<int>();
+            ConcurrentQueue<int> versionAnswers = new ConcurrentQueue<int>();
+            // As MatrixDataWriter_DoWork on its worker thread, while the window asks for the
+            // version on its own thread.
+            Thread worker = new Thread(() =>
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    pictureAnswers.Enqueue(this.device.SendCommandToDevice(i == 0 ? (byte)'G' : (byte)'I', picture.GetDisplayData(), 10, 200).Length);
+                }
+            });
+            worker.Start();
+            while (worker.IsAlive)
+            {
+                versionAnswers.Enqueue(this.device.SendCommandToDevice((byte)'v', new byte[0], 15).Length);
+            }
+            worker.Join();
+
+            Assert.All(pictureAnswers, length => Assert.Equal(3, length));
+            Assert.All(versionAnswers, length => Assert.Equal(9, length));
+            Assert.Equal(10, this.standIn.Pictures.Count);
+        }
+
+        [Fact]
         public void VersionIsReadAsTheInfoDialogReadsIt()
         {
             byte[] Version = this.device.SendCommandToDevice((byte)'v', new byte[0], 15);
