@@ -220,7 +220,7 @@ namespace MMM8x8
             this.DataContext = this;
         }
 
-        private static T FindAnchestor<T>(DependencyObject current)
+        private static T FindAncestor<T>(DependencyObject current)
         where T : DependencyObject
         {
             do
@@ -1163,7 +1163,7 @@ namespace MMM8x8
             if (e.Data.GetDataPresent("myLedMatrixData"))
             {
                 LedMatrixData frommatrixdata = (LedMatrixData)e.Data.GetData("myLedMatrixData");
-                ListViewItem targetitem = FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+                ListViewItem targetitem = FindAncestor<ListViewItem>((DependencyObject)e.OriginalSource);
                 if (targetitem != null)
                 {
                     LedMatrixData targetmatrixdata = (LedMatrixData)((ListView)sender).ItemContainerGenerator.ItemFromContainer(targetitem);
@@ -1205,7 +1205,7 @@ namespace MMM8x8
                 {
                     ListView listView = (ListView)sender;
                     ListViewItem errorCmdTypesListViewItem =
-                        FindAnchestor<ListViewItem>((DependencyObject)e.OriginalSource);
+                        FindAncestor<ListViewItem>((DependencyObject)e.OriginalSource);
                     if (errorCmdTypesListViewItem != null)
                     {
                         LedMatrixData errorCmdTypes =
