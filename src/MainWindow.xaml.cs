@@ -1204,18 +1204,18 @@ namespace MMM8x8
                 if (move)
                 {
                     ListView listView = (ListView)sender;
-                    ListViewItem errorCmdTypesListViewItem =
+                    ListViewItem draggedItem =
                         FindAncestor<ListViewItem>((DependencyObject)e.OriginalSource);
-                    if (errorCmdTypesListViewItem != null)
+                    if (draggedItem != null)
                     {
-                        LedMatrixData errorCmdTypes =
+                        LedMatrixData draggedMatrixData =
                             (LedMatrixData)listView.ItemContainerGenerator.ItemFromContainer(
-                                                            errorCmdTypesListViewItem);
+                                                            draggedItem);
 
-                        DataObject dragData = new DataObject("myLedMatrixData", errorCmdTypes);
+                        DataObject dragData = new DataObject("myLedMatrixData", draggedMatrixData);
 
                         DragDrop.DoDragDrop(
-                            errorCmdTypesListViewItem, dragData, DragDropEffects.Move);
+                            draggedItem, dragData, DragDropEffects.Move);
                     }
                 }
             }
