@@ -590,7 +590,7 @@ namespace MMM8x8
                 // applies: non-ASCII characters are sent as '?'.
                 byte[] response = this.devicecommunication.SendCommandToDevice((byte)'J',
                                     System.Text.Encoding.ASCII.GetBytes(this.CurrentConfiguration.MovingText), 10,
-                                    MaxMatrixData);
+                                    1000);
 
                 if (response.Length == 0)
                 {
