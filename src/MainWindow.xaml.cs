@@ -957,14 +957,14 @@ namespace MMM8x8
             {
                 try
                 {
-                    byte[] Version = this.devicecommunication.SendCommandToDevice((byte)'v', new byte[0], 15);
+                    byte[] version = this.devicecommunication.SendCommandToDevice((byte)'v', new byte[0], 15);
 
-                    if (Version.Length >= 9)
+                    if (version.Length >= 9)
                     {
                         // Bytes 3 to 8 hold three 16-bit numbers, high byte first. Example:
                         // 0,1,0,4,0,12 gives "Firmwareversion 1.4.12". A response shorter than 9
                         // bytes leaves the dialog's default text.
-                        ab.ApplicationVersionString = "Firmwareversion " + (Version[3] * 256 + Version[4]) + "." + (Version[5] * 256 + Version[6]) + "." + (Version[7] * 256 + Version[8]);
+                        ab.ApplicationVersionString = "Firmwareversion " + (version[3] * 256 + version[4]) + "." + (version[5] * 256 + version[6]) + "." + (version[7] * 256 + version[8]);
                     }
                 }
                 catch (Exception ex)
