@@ -562,8 +562,7 @@ namespace MMM8x8
                     // curindex is already incremented, so the last frame reports exactly 100.
                     // Example: frame 3 of 8 gives 300/8 = 37. The division runs only inside the
                     // loop, so an empty list never divides by zero.
-                    int progress = (curindex * 100 / matrixdatalist.Count);
-                    this.programmDataWriter.ReportProgress(progress);
+                    this.programmDataWriter.ReportProgress(curindex * 100 / matrixdatalist.Count);
                 }
             }
             catch (Exception ex)
