@@ -1229,7 +1229,7 @@ namespace MMM8x8
 
         #region ListView Enlement Actions: Delete, Copy, Add
 
-        private void ImageMatrixDataDelete_MouseDown(object sender, MouseButtonEventArgs e)
+        private void ImageMatrixDataDelete_MouseUp(object sender, MouseButtonEventArgs e)
         {
             LedMatrixData ledmatrixdata = (LedMatrixData)((Image)sender).DataContext;
             // The index is read before Remove because it is needed afterwards to pick the
@@ -1265,7 +1265,7 @@ namespace MMM8x8
             this.configchanged = true;
         }
 
-        private void ImageMatrixDataCopy_MouseDown(object sender, MouseButtonEventArgs e)
+        private void ImageMatrixDataCopy_MouseUp(object sender, MouseButtonEventArgs e)
         {
             LedMatrixData ledmatrixdata = (LedMatrixData)((Image)sender).DataContext;
             int index = this.CurrentConfiguration.MatrixData.IndexOf(ledmatrixdata);
@@ -1289,7 +1289,7 @@ namespace MMM8x8
             }
         }
 
-        private void ImageMatrixDataCopyEnd_MouseDown(object sender, MouseButtonEventArgs e)
+        private void ImageMatrixDataCopyEnd_MouseUp(object sender, MouseButtonEventArgs e)
         {
             LedMatrixData ledmatrixdata = (LedMatrixData)((Image)sender).DataContext;
 
