@@ -1502,7 +1502,7 @@ namespace MMM8x8
 
         private void Window_KeyUp(object sender, KeyEventArgs e)
         {
-            if (!this.TextInput.IsFocused)
+            if (!this.MovingTextInput.IsFocused)
             {
                 if (e.Key == Key.I && e.KeyboardDevice.Modifiers == ModifierKeys.Control)
                 {
